@@ -71,6 +71,7 @@ namespace EnvironmentVars {
 
   [Cmdlet(VerbsCommon.Push, "Environment")]
   public sealed class PushEnvironmentCommand : PSCmdlet {
+    [Parameter]
     public string Description { get; set; }
     protected override void EndProcessing() {
       var frame = new EnvironmentFrame(Description, Host);
