@@ -31,5 +31,11 @@ namespace EnvironmentVars.Tests {
       Assert.Equal("a|True", Run("$env:A = 'a'; Pop-Environment; \"$env:A|$?\""));
     }
 
+    [Fact]
+    public void PopTakesLastPushedFirstAndNamesItWhenVerbose() {
+      var output = Run("$env:A = '1'; Push-Environment -Description outer; $env:A = '2'; Push-Environment -Description inner; $env:A = '3'; " +
+        "$v = Pop-Environment -Verbose 4>&1; \"$v|$env:A\"; $v = Pop-Environment -Verbose 4>&1; \"$v|$env:A\"");
+      Assert.Equal("Restoring inner|2\nRestoring outer|1", output);
+    }
   }
 }
