@@ -43,9 +43,7 @@ namespace EnvironmentVars {
         }
       }
       foreach (DictionaryEntry item in this.Variables) {
-        var key = (string)item.Key;
-        var value = (string)item.Value;
-        Environment.SetEnvironmentVariable(key, value);
+        Environment.SetEnvironmentVariable((string)item.Key, (string)item.Value);
       }
 
       if (host != null) {
