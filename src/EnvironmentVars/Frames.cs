@@ -8,10 +8,10 @@ using System.Management.Automation.Host;
 namespace EnvironmentVars {
 
   public sealed class Frames {
-    static Stack<EnvironmentFrame> _environment;
+    static Stack<EnvironmentFrame> _environmentStack;
     internal static Stack<EnvironmentFrame> EnvironmentStack {
       get {
-        return _environment ?? (_environment = new Stack<EnvironmentFrame>());
+        return _environmentStack ?? (_environmentStack = new Stack<EnvironmentFrame>());
       }
     }
   }
